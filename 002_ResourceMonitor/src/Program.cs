@@ -11,6 +11,17 @@ using Microsoft.Win32;
 
 namespace ResourceMonitor
 {
+    internal static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new MainForm());
+        }
+    }
+
     public class MainForm : Form
     {
         // ---------------- P/Invoke ----------------
