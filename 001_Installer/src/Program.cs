@@ -178,8 +178,8 @@ namespace Installer
                 // Called even when the box is unchecked, so a reinstall without auto-run removes
                 // an entry left by an earlier install.
                 SetAutoRun(Dir, chkAutoRun.Checked);
-                lblStatus.Text = "安装完成: " + Dir;
                 RefreshButtons();
+                lblStatus.Text = "安装完成: " + Dir;
                 DialogResult r = MessageBox.Show(this,
                     "安装完成!\n\n安装位置: " + Dir + "\n\n是否立即运行?",
                     APP_NAME, MessageBoxButtons.YesNo, MessageBoxIcon.Information);
@@ -205,8 +205,8 @@ namespace Installer
             try
             {
                 RemoveInstall(Dir);
-                lblStatus.Text = "已卸载。";
                 RefreshButtons();
+                lblStatus.Text = "已卸载。";
                 MessageBox.Show(this, "卸载完成。", APP_NAME, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex)
