@@ -13,12 +13,6 @@ namespace Tests
         static readonly string InstallerExe = typeof(Installer.MainForm).Assembly.Location;
         static readonly byte[] Widget = File.ReadAllBytes(typeof(ResourceMonitor.MainForm).Assembly.Location);
 
-        public InstallerTests()
-        {
-            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
-            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
-        }
-
         static string DefaultDir(string home) { return Path.Combine(home, ".local/share/系统资源监控"); }
 
         static object RunValue()
