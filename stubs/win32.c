@@ -52,23 +52,18 @@ typedef struct
 int GlobalMemoryStatusEx(MEMORYSTATUSEX *m)
 {
     char line[256];
-    u64 v, total = 0, avail = 0, swapTotal = 0, swapFree = 0;
+    u64 v, total = 0, avail = 0;
     FILE *f = fopen("/proc/meminfo", "r");
     if (!f) return 0;
     while (fgets(line, sizeof line, f))
     {
         if (sscanf(line, "MemTotal: %llu", &v) == 1) total = v * 1024;
         else if (sscanf(line, "MemAvailable: %llu", &v) == 1) avail = v * 1024;
-        else if (sscanf(line, "SwapTotal: %llu", &v) == 1) swapTotal = v * 1024;
-        else if (sscanf(line, "SwapFree: %llu", &v) == 1) swapFree = v * 1024;
     }
     fclose(f);
     if (total == 0) return 0;
     m->ullTotalPhys = total;
     m->ullAvailPhys = avail;
-    m->dwMemoryLoad = (unsigned)((total - avail) * 100 / total);
-    m->ullTotalPageFile = total + swapTotal;
-    m->ullAvailPageFile = avail + swapFree;
     return 1;
 }
 
@@ -121,7 +116,6 @@ static unsigned if_type(unsigned arphrd)
 {
     if (arphrd == 772) return 24;                                      /* loopback */
     if (arphrd == 768 || arphrd == 776 || arphrd == 778 || arphrd == 65534) return 131;   /* tunnel */
-    if (arphrd == 801) return 71;                                      /* IEEE 802.11 */
     return 6;                                                          /* ethernet */
 }
 
@@ -156,7 +150,6 @@ unsigned GetIfTable(unsigned char *table, unsigned *size, int order)
         read_sys_net(names[i], "operstate", text, sizeof text);
         unsigned status = strncmp(text, "up", 2) == 0 ? 5 : 0;   /* operational : non-operational */
         unsigned in32 = (unsigned)inOct[i], out32 = (unsigned)outOct[i];   /* MIB_IFROW counters wrap at 32 bits */
-        for (int c = 0; c < 255 && names[i][c]; c++) row[c * 2] = (unsigned char)names[i][c];   /* wszName */
         memcpy(row + 512, &idx, 4);
         memcpy(row + 516, &typ, 4);
         memcpy(row + 544, &status, 4);

@@ -27,12 +27,7 @@ namespace Tests
 
         public static object Call(object o, string name, params object[] args)
         {
-            for (Type t = o.GetType(); t != null; t = t.BaseType)
-            {
-                MethodInfo m = t.GetMethod(name, ANY | BindingFlags.DeclaredOnly);
-                if (m != null) return m.Invoke(o, args);
-            }
-            throw new MissingMethodException(name);
+            return o.GetType().GetMethod(name, ANY).Invoke(o, args);
         }
 
         /// <summary>
