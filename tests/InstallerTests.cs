@@ -48,10 +48,10 @@ namespace Tests
         [Fact]
         public void SilentRunsThatFailExitWithOne()
         {
-            // A file where the install folder belongs: the install cannot create the folder and
-            // the uninstall cannot delete it.
+            // A folder where the program file belongs: the install cannot write it and the
+            // uninstall cannot delete it.
             string home = NewHome(), dir = DefaultDir(home);
-            File.WriteAllText(dir, "");
+            Directory.CreateDirectory(Path.Combine(dir, "系统资源监控.exe"));
             Assert.Equal(1, Run(InstallerExe, home, "/s"));
             Assert.Equal(1, Run(InstallerExe, home, "/uninstall"));
             string log = File.ReadAllText(Path.Combine(home, ".config/系统资源监控-安装包.log"));
@@ -123,6 +123,14 @@ namespace Tests
                 Assert.Null(RunValue());
                 Assert.Equal("已卸载。", Get<Label>(f, "lblStatus").Text);
                 Assert.False(uninstall.Enabled);
+
+                // A chosen folder that holds other files keeps them; only the installed files go.
+                File.WriteAllText(Path.Combine(home, "notes.txt"), "");
+                box.Text = home;
+                Answering(DialogResult.No, () => Get<Button>(f, "btnInstall").PerformClick());
+                Answering(DialogResult.Yes, () => uninstall.PerformClick());
+                Assert.Equal(new[] { "notes.txt" }, Array.ConvertAll(Directory.GetFiles(home), Path.GetFileName));
+                Assert.True(Directory.Exists(Path.Combine(home, "Desktop")));
             }
         }
     }

@@ -278,10 +278,21 @@ namespace Installer
             catch { }
             // Up to 11 attempts (i = 0..10) with 300 ms between them, about 3 s in all, give a
             // just-killed process time to release the folder. After the 11th failure the exception
-            // is rethrown, so uninstall reports failure.
+            // is rethrown, so uninstall reports failure. Only the two files that install writes are
+            // deleted, as the folder may be one the user chose that holds other files; the folder
+            // goes only when nothing else is left in it, and a missing folder counts as removed.
             for (int i = 0; ; i++)
             {
-                try { Directory.Delete(dir, true); break; }
+                try
+                {
+                    if (Directory.Exists(dir))
+                    {
+                        File.Delete(Path.Combine(dir, APP_EXE));
+                        File.Delete(Path.Combine(dir, "version.txt"));
+                        if (Directory.GetFileSystemEntries(dir).Length == 0) Directory.Delete(dir);
+                    }
+                    break;
+                }
                 catch (Exception ex)
                 {
                     WriteLog("删除目录第 " + (i + 1) + " 次失败: " + ex.Message);
