@@ -61,7 +61,12 @@ namespace Tests
             busy = "busy" + new Random().Next(10000, 99999);
             string exe = Path.Combine(Path.GetTempPath(), busy);
             File.Copy("/usr/bin/yes", exe, true);
-            Process.Start(new ProcessStartInfo("sh", "-c \"" + exe + " > /dev/null & " + exe + " > /dev/null &\"") { UseShellExecute = false }).WaitForExit();
+            Shell(exe + " > /dev/null & " + exe + " > /dev/null &");
+        }
+
+        static void Shell(string command)
+        {
+            Process.Start(new ProcessStartInfo("sh", "-c \"" + command + "\"") { UseShellExecute = false }).WaitForExit();
         }
 
         static List<Process> Named(string name)
@@ -83,6 +88,9 @@ namespace Tests
         [Fact]
         public void StartShowsLiveFiguresInTheDefaultCorner()
         {
+            // A fixed drive that is there at start and goes away while the window is open.
+            string drive = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            Shell("mount --bind " + NewHome() + " " + drive);
             using (MainForm f = Open())
             {
                 var spin = Stopwatch.StartNew();
@@ -99,6 +107,12 @@ namespace Tests
                 Assert.True(drives > 0);
                 Assert.Equal(218 + 17 * drives + 140, f.ClientSize.Height);
                 Assert.Equal(DefaultCorner(f), f.Location);
+
+                Assert.Contains(Get<DriveInfo[]>(f, "drives"), d => d.Name == drive);
+                Shell("umount " + drive + " && rmdir " + drive);
+                using (var bmp = new Bitmap(f.Width, f.Height))
+                using (Graphics g = Graphics.FromImage(bmp))
+                    Call(f, "OnPaint", new PaintEventArgs(g, f.ClientRectangle));
             }
         }
 

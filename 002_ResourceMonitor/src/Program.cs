@@ -208,8 +208,10 @@ namespace ResourceMonitor
         {
             int tick = Environment.TickCount;
             // The process pass runs about every 2 s, so it defaults to 2 s. Gaps over 30 s or
-            // non-positive gaps are reset to that value.
+            // non-positive gaps are reset to that value. After a gap over 30 s (the list was
+            // hidden) the stored times are stale, so they are dropped and this pass shows 0.
             double dt = lastProcTick == 0 ? 2.0 : (tick - lastProcTick) / 1000.0;
+            if (dt > 30) prevProcTimes.Clear();
             if (dt <= 0 || dt > 30) dt = 2.0;
             lastProcTick = tick;
             double ncpu = Environment.ProcessorCount;
@@ -223,8 +225,10 @@ namespace ResourceMonitor
                 try
                 {
                     string name = p.ProcessName;
-                    TimeSpan ct = p.TotalProcessorTime;
-                    curTimes[p.Id] = ct;
+                    // Without rights to the process its processor time cannot be read. It still
+                    // counts by name and memory, with 0 % CPU.
+                    TimeSpan ct = TimeSpan.Zero;
+                    try { ct = p.TotalProcessorTime; curTimes[p.Id] = ct; } catch { }
                     double cpu = 0;
                     TimeSpan prev;
                     if (prevProcTimes.TryGetValue(p.Id, out prev))
@@ -442,10 +446,10 @@ namespace ResourceMonitor
 
             foreach (var d in drives)
             {
-                double total = d.TotalSize, free = 0;
+                double total = 0, free = 0;
                 // If the free space cannot be read, free stays 0 and the drive is shown as fully
-                // used.
-                try { free = d.AvailableFreeSpace; } catch { }
+                // used. A drive that went away after start has no size either and shows 0 %.
+                try { total = d.TotalSize; free = d.AvailableFreeSpace; } catch { }
                 double used = total - free;
                 double pct = total > 0 ? used * 100.0 / total : 0;
                 g.DrawString(d.Name, fText, bText, l, y);
