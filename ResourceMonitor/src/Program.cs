@@ -198,9 +198,7 @@ namespace ResourceMonitor
                 prevIoRead = ir; prevIoWrite = iw;
             }
 
-            double nd, nu;
-            SampleNet(dt, out nd, out nu);
-            netDown = nd; netUp = nu;
+            SampleNet(dt, out netDown, out netUp);
         }
 
         // ---------------- 测量: 进程 ----------------
@@ -299,7 +297,7 @@ namespace ResourceMonitor
         }
 
         // ---------------- 结束选中的进程 ----------------
-        static readonly System.Globalization.CultureInfo CI = System.Globalization.CultureInfo.InvariantCulture;
+        static readonly CultureInfo CI = CultureInfo.InvariantCulture;
         static readonly string[] CRITICAL = new string[] {
             "system", "idle", "registry", "memory compression", "csrss", "wininit", "winlogon",
             "services", "lsass", "smss", "svchost", "dwm" };
@@ -585,7 +583,7 @@ namespace ResourceMonitor
         static string UptimeStr()
         {
             // Uptime is truncated to whole seconds, and days are shown only from 24 h on.
-            TimeSpan t = TimeSpan.FromSeconds((double)(GetTickCount64() / 1000));
+            TimeSpan t = TimeSpan.FromSeconds(GetTickCount64() / 1000);
             if (t.TotalDays >= 1) return string.Format(CI, "{0}天{1}时{2}分", (int)t.TotalDays, t.Hours, t.Minutes);
             return string.Format(CI, "{0}时{1}分", t.Hours, t.Minutes);
         }
